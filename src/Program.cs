@@ -9,6 +9,10 @@ namespace Tidr {
             var o = Options.Parse(args);
             if (o.SelfTest != null) return SelfTest.Run(o.SelfTest);
             if (o.Report != null) return Report(o);
+            return Run(o);
+        }
+        // The window. Kept out of Main, so the typed commands start where there is no WPF.
+        static int Run(Options o) {
             var app = new Application();
             app.ShutdownMode = ShutdownMode.OnMainWindowClose;
             var w = new MainWindow(o);

@@ -177,14 +177,14 @@ namespace Tidr {
         }
 
         static void Write(string dir, string rel, int bytes) {
-            string path = Path.Combine(dir, rel);
+            string path = Path.Combine(dir, rel.Replace('\\', Path.DirectorySeparatorChar));
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             var b = new byte[bytes];
             new Random(bytes).NextBytes(b);
             File.WriteAllBytes(path, b);
         }
 
-        static string P(Profile p, string rel) { return Path.Combine(p.FullPath, rel); }
+        static string P(Profile p, string rel) { return Path.Combine(p.FullPath, rel.Replace('\\', Path.DirectorySeparatorChar)); }
 
         static string Rows(Profile p, string table) {
             return Q(p, "Web Data", "SELECT count(*) FROM " + table);

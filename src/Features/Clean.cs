@@ -62,7 +62,7 @@ public static class Cleaner {
   // ---- Backup ----
 
   public static string BackupDir = Path.Combine(
-      Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Tidr\\Backups");
+      Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Tidr", "Backups");
   public const int KeepBackups = 5;
   const string Marker = "tidr-backup.txt";
 
@@ -112,12 +112,12 @@ public static class Cleaner {
 
   public static int Restore(string zip, string userData) {
     int n = 0;
-    string root = Path.GetFullPath(userData).TrimEnd('\\') + "\\";
+    string root = Path.GetFullPath(userData).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
     using (var arc = ZipFile.OpenRead(zip)) {
       var names = new HashSet<string>(arc.Entries.Select(e => e.FullName), StringComparer.OrdinalIgnoreCase);
       foreach (var e in arc.Entries) {
         if (e.FullName == Marker || e.FullName.EndsWith("/")) continue;
-        string dest = Path.GetFullPath(Path.Combine(root, e.FullName.Replace('/', '\\')));
+        string dest = Path.GetFullPath(Path.Combine(root, e.FullName.Replace('/', Path.DirectorySeparatorChar)));
         if (!dest.StartsWith(root, StringComparison.OrdinalIgnoreCase)) continue;           // path-traversal guard
         if (!Directory.Exists(root + e.FullName.Split('/')[0])) continue;                    // only restore around existing profiles
         foreach (var sfx in new[] { "-journal", "-wal", "-shm" })

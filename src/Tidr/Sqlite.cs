@@ -8,7 +8,6 @@ namespace Tidr
     // Clears browser profile databases by plain SQLite file access.
     // Uses winsqlite3, the SQLite library that ships with Windows, for bare
     // SQL execution. DELETE followed by VACUUM rewrites the file.
-    public enum Kind { Cache, CodeCache, DeepCache, History, Cookies, Passwords, Autofill }
 
     public static class Sqlite
     {
@@ -112,7 +111,7 @@ namespace Tidr
                         freed += Files.Delete(Path.Combine(profileDir, f), ref failed);
                     break;
                 case Kind.Cookies:
-                    freed += Delete(Path.Combine(profileDir, "Network\\Cookies"), CookiesSince, c, u, ref failed);
+                    freed += Delete(Path.Combine(profileDir, "Network/Cookies"), CookiesSince, c, u, ref failed);
                     break;
                 case Kind.Passwords:
                     freed += Delete(Path.Combine(profileDir, "Login Data"), PasswordsSince, c, u, ref failed);

@@ -140,7 +140,7 @@ namespace Tidr {
     /// <summary>Drop a profile and all of its data, and remove its entry from Local State. Returns the
     /// backup of Local State made first, or null when there was none.</summary>
     public static string DeleteProfile(string userData, Profile p, bool toRecycleBin) {
-      string root = Path.GetFullPath(userData).TrimEnd('\\') + "\\";
+      string root = Path.GetFullPath(userData).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
       string dir  = Path.GetFullPath(p.FullPath);
       if (!ProfileDir.IsMatch(p.Dir) || !dir.StartsWith(root, StringComparison.OrdinalIgnoreCase)
           || !Directory.Exists(dir))

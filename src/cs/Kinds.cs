@@ -18,10 +18,10 @@ namespace Tidr {
       switch (k) {
         case Kind.Cache:     return new[] { @"Cache" };
         case Kind.CodeCache: return new[] { @"Code Cache", @"GPUCache", @"DawnGraphiteCache", @"DawnWebGPUCache" };
-        case Kind.DeepCache: return new[] { @"Service Worker\CacheStorage", @"Service Worker\ScriptCache" };
+        case Kind.DeepCache: return new[] { @"Service Worker/CacheStorage", @"Service Worker/ScriptCache" };
         case Kind.History:   return new[] { "History", "History-journal", "Visited Links",
                                             "Top Sites", "Top Sites-journal", "Shortcuts", "Shortcuts-journal" };
-        case Kind.Cookies:   return new[] { @"Network\Cookies", @"Network\Cookies-journal" };
+        case Kind.Cookies:   return new[] { @"Network/Cookies", @"Network/Cookies-journal" };
         case Kind.Passwords: return new[] { "Login Data", "Login Data-journal",
                                             "Login Data For Account", "Login Data For Account-journal" };
         case Kind.Autofill:  return new[] { "Web Data" };  // autofill entries + addresses + payment methods

@@ -12,7 +12,7 @@ namespace Tidr {
     private static string[] FilesOf(string item) {
       switch (item) {
         case "Saved passwords":     return new[] { "Login Data", "Login Data For Account" };
-        case "Logins and cookies":  return new[] { @"Network\Cookies" };
+        case "Logins and cookies":  return new[] { @"Network/Cookies" };
         case "Bookmarks":           return new[] { "Bookmarks" };
         case "History":             return new[] { "History" };
       }
