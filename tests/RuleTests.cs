@@ -77,6 +77,26 @@ namespace Tidr.Tests {
       }
     }
 
+    [Fact]
+    public void ADatabaseThatChromeHoldsLockedIsCountedAsSkipped() {
+      using (var ud = new TempUserData()) {
+        string webData = Path.Combine(ud.Path, "Default", "Web Data");
+        IntPtr db = Sqlite.Open(webData, true), chrome = IntPtr.Zero;
+        try {
+          Sqlite.Exec(db, "CREATE TABLE autofill(name TEXT, value TEXT, date_created INTEGER); INSERT INTO autofill VALUES('city','Pune',0)");
+          chrome = Sqlite.Open(webData, false);
+          Assert.True(Sqlite.Exec(chrome, "BEGIN EXCLUSIVE"));
+          var home = Chrome.ReadProfiles(ud.Path).Where(p => p.Name == "Home").ToList();
+          Assert.Equal(1, Cleaner.Run(ud.Path, home, new[] { Kind.Autofill }, false, m => { }).Failed);
+          Assert.Equal(1, Cleaner.Run(ud.Path, home, new[] { Kind.Autofill }, false, m => { }, DateTime.UtcNow.AddHours(-1)).Failed);
+          Sqlite.Exec(chrome, "ROLLBACK");
+          Assert.Equal("Pune", Sqlite.Scalar(db, "SELECT value FROM autofill"));
+          // Once free, the tables this schema lacks are not counted as skipped.
+          Assert.Equal(0, Cleaner.Run(ud.Path, home, new[] { Kind.Autofill }, false, m => { }).Failed);
+        } finally { Sqlite.Close(chrome); Sqlite.Close(db); }
+      }
+    }
+
     [Theory]
     [InlineData(0L, "0 MB")]
     [InlineData(1L, "< 1 MB")]

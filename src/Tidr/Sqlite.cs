@@ -7,7 +7,9 @@ namespace Tidr
 {
     // Clears browser profile databases by plain SQLite file access.
     // Uses winsqlite3, the SQLite library that ships with Windows, for bare
-    // SQL execution. DELETE followed by VACUUM rewrites the file.
+    // SQL execution. DELETE followed by VACUUM rewrites the file. A DELETE on a
+    // table this Chrome version lacks fails alone; a failed VACUUM means the
+    // file is locked or read-only, and counts as failed.
 
     public static class Sqlite
     {
@@ -41,7 +43,7 @@ namespace Tidr
             try
             {
                 foreach (string table in AutofillTables) Exec(db, "DELETE FROM " + table);
-                Exec(db, "VACUUM");
+                if (!Exec(db, "VACUUM")) failed++;
             }
             finally { sqlite3_close(db); }
             return Math.Max(0, before - new FileInfo(path).Length);
@@ -134,7 +136,7 @@ namespace Tidr
             {
                 foreach (string sql in statements)
                     Exec(db, string.Format(sql, chromeTime, unixTime));
-                Exec(db, "VACUUM");
+                if (!Exec(db, "VACUUM")) failed++;
             }
             finally { sqlite3_close(db); }
             return Math.Max(0, before - new FileInfo(path).Length);
@@ -169,7 +171,7 @@ namespace Tidr
                 if (result == null && columns > 0)
                 {
                     IntPtr p = Marshal.ReadIntPtr(values, 0);
-                    result = (p == IntPtr.Zero) ? "" : Marshal.PtrToStringAnsi(p);
+                    result = (p == IntPtr.Zero) ? "" : FromUtf8(p);
                 }
                 return 0;
             };
@@ -183,6 +185,15 @@ namespace Tidr
         static byte[] Utf8(string s)
         {
             return Encoding.UTF8.GetBytes(s + "\0");
+        }
+
+        static string FromUtf8(IntPtr p)
+        {
+            int n = 0;
+            while (Marshal.ReadByte(p, n) != 0) n++;
+            byte[] b = new byte[n];
+            Marshal.Copy(p, b, 0, n);
+            return Encoding.UTF8.GetString(b);
         }
     }
 }
