@@ -7,9 +7,9 @@ namespace Tidr
 {
     // Clears browser profile databases by plain SQLite file access.
     // Uses winsqlite3, the SQLite library that ships with Windows, for bare
-    // SQL execution. DELETE followed by VACUUM rewrites the file. A DELETE on a
-    // table this Chrome version lacks fails alone; a failed VACUUM means the
-    // file is locked or read-only, and counts as failed.
+    // SQL execution. DELETE followed by VACUUM rewrites the file.
+    // A DELETE on a table this Chrome version lacks fails alone; a failed
+    // VACUUM means the file is locked or read-only, and counts as failed.
 
     public static class Sqlite
     {
