@@ -26,21 +26,21 @@ public static class Cleaner {
     foreach (var p in profiles) {
       n++;
       progress("Cleaning " + p.Name + "  (" + n + " of " + profiles.Count + ")");
-      long before2 = 0;
+      long freed = 0;
       int fail = 0;
       foreach (var k in kinds) {
         if (since.HasValue && Kinds.IsPersonal(k)) {
-          before2 += Sqlite.ClearSince(k, p.FullPath, since.Value, ref fail);
+          freed += Sqlite.ClearSince(k, p.FullPath, since.Value, ref fail);
         } else if (since.HasValue) {
           // Recent activity: only cached files written in the chosen window.
-          foreach (var p2 in Kinds.Paths(k))
-            before2 += Files.DeleteCacheEntriesSince(Path.Combine(p.FullPath, p2), since.Value, ref fail);
-        } else if (k == Kind.Autofill) before2 += Sqlite.ClearAutofill(Path.Combine(p.FullPath, "Web Data"), ref fail);
-        else foreach (var rel in Kinds.Paths(k)) before2 += Files.Delete(Path.Combine(p.FullPath, rel), ref fail);
+          foreach (var rel in Kinds.Paths(k))
+            freed += Files.DeleteCacheEntriesSince(Path.Combine(p.FullPath, rel), since.Value, ref fail);
+        } else if (k == Kind.Autofill) freed += Sqlite.ClearAutofill(Path.Combine(p.FullPath, "Web Data"), ref fail);
+        else foreach (var rel in Kinds.Paths(k)) freed += Files.Delete(Path.Combine(p.FullPath, rel), ref fail);
       }
-      result.Freed += before2;
+      result.Freed += freed;
       result.Failed += fail;
-      result.Details.Add(p.Name + ":  " + Format.Size(before2) + (fail > 0 ? "  (" + fail + " locked items skipped)" : ""));
+      result.Details.Add(p.Name + ":  " + Format.Size(freed) + (fail > 0 ? "  (" + fail + " locked items skipped)" : ""));
     }
     result.Profiles = profiles.Count;
 

@@ -214,10 +214,10 @@ namespace Tidr
             var counted = limited ? kinds.Where(Kinds.IsCache).ToList() : kinds;
             long all = items.Sum(i => i.P.SizeOf(counted, range));
             long chosen = items.Where(i => i.IsChecked).Sum(i => i.P.SizeOf(counted, range));
-            int how = items.Count(i => i.IsChecked);
+            int ticked = items.Count(i => i.IsChecked);
 
             El<CheckBox>("SelectAll").IsChecked =
-                how == items.Count && items.Count > 0 ? true : how == 0 ? false : (bool?)null;
+                ticked == items.Count && items.Count > 0 ? true : ticked == 0 ? false : (bool?)null;
 
             El<TextBlock>("BigSize").Text = Format.Size(all);
             El<TextBlock>("BigLabel").Text = items.Count == 1
@@ -225,9 +225,9 @@ namespace Tidr
                 : "can be freed in all " + items.Count + " profiles";
 
             var clean = El<Button>("CleanBtn");
-            clean.Content = how == 0 ? "Select profiles to clean"
+            clean.Content = ticked == 0 ? "Select profiles to clean"
                 : chosen > 0 ? "Clean " + Format.Size(chosen) : "Clean";
-            clean.IsEnabled = how > 0 && kinds.Count > 0;
+            clean.IsEnabled = ticked > 0 && kinds.Count > 0;
 
             var safe = kinds.Where(Kinds.IsPersonal).Select(Kinds.Label).ToList();
             El<TextBlock>("SafeLine").Text = safe.Count == 0
@@ -587,15 +587,15 @@ namespace Tidr
                 Window.Dispatcher.BeginInvoke((Action)(() =>
                 {
                     double w = dlg.ActualWidth, h = dlg.ActualHeight;
-                    var dbg = Canvas(w, h);
-                    dbg.Render(dlg);
+                    var shot = Canvas(w, h);
+                    shot.Render(dlg);
                     double pad = w + 20, padH = h + 20;
                     var outer = Canvas(pad, padH);
                     var frame = new DrawingVisual();
                     using (var dc = frame.RenderOpen())
                     {
                         dc.DrawRectangle(Window.Background, null, new Rect(0, 0, pad, padH));
-                        dc.DrawImage(dbg, new Rect(10, 10, w, h));
+                        dc.DrawImage(shot, new Rect(10, 10, w, h));
                     }
                     outer.Render(frame);
 
@@ -629,11 +629,11 @@ namespace Tidr
                         dc.DrawRectangle(Window.Background, null, new Rect(0, 0, pw, ph));
                     outer.Render(frame);
 
-                    var app = new RenderTargetBitmap((int)root.ActualWidth, (int)root.ActualHeight, 96, 96, PixelFormats.Pbgra32);
-                    app.Render(root);
+                    var menuShot = new RenderTargetBitmap((int)root.ActualWidth, (int)root.ActualHeight, 96, 96, PixelFormats.Pbgra32);
+                    menuShot.Render(root);
                     var whole = new DrawingVisual();
                     using (var dc = whole.RenderOpen())
-                        dc.DrawImage(app, new Rect(20, 20, root.ActualWidth, root.ActualHeight));
+                        dc.DrawImage(menuShot, new Rect(20, 20, root.ActualWidth, root.ActualHeight));
                     outer.Render(whole);
 
                     var png = new PngBitmapEncoder();
