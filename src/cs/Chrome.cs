@@ -108,8 +108,7 @@ namespace Tidr {
     /// the cache files' own write times.</summary>
     public static void Measure(Profile p) {
       DateTime now = DateTime.UtcNow;
-      Kind[] kinds = Kinds.All;
-      foreach (Kind k in kinds) {
+      foreach (Kind k in Kinds.All) {
         long[] recent = new long[Ranges.Hours.Length];
         long total = 0;
         string[] paths = Kinds.Paths(k);
