@@ -504,7 +504,7 @@ namespace Tidr
             El<TextBlock>("NoBackups").Visibility = list.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
             El<TextBlock>("BackupsInfo").Text =
                 "Before Tidr cleans history, cookies, passwords or autofill, it saves a copy here, so a mistake can be undone. " +
-                "The newest " + 5 + " are kept and older ones are removed by themselves. " +
+                "The newest " + Cleaner.KeepBackups + " are kept and older ones are removed by themselves. " +
                 "They stay on this PC only, and passwords and cookies stay in Chrome's own encrypted form." +
                 "\nFolder: " + Cleaner.BackupDir;
             Show("BackupsView");
